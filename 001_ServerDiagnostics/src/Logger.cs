@@ -108,17 +108,16 @@ namespace ServerDiagnostics
                 return typeName;
 
             var traceLines = stackTrace.Split('\n');
-            if (traceLines.Length < 4)
+            if (traceLines.Length < 3)
                 return typeName;
 
-            // Frame 0 is Environment.get_StackTrace, frame 1 is this method, frame 2 is the
-            // object's method that asked for its name, so frame 3 is the code that called that
-            // method.
-            var methodName = ExtractMethodName(traceLines[3]);
+            // Frame 0 is Environment.get_StackTrace, frame 1 is this method, so frame 2 is the
+            // object's method that asked for its name.
+            var methodName = ExtractMethodName(traceLines[2]);
 
             // This is an implementation detail for async methods. Get the caller of the async method in case we logged from within an async method.
-            if (methodName == "MoveNext" && traceLines.Length >= 6 && ExtractMethodName(traceLines[4]) == "Start[TStateMachine]")
-                methodName = ExtractMethodName(traceLines[5]);
+            if (methodName == "MoveNext" && traceLines.Length >= 5 && ExtractMethodName(traceLines[3]) == "Start[TStateMachine]")
+                methodName = ExtractMethodName(traceLines[4]);
 
             return $"{typeName}.{methodName}";
         }
