@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using ServerDiagnostics;
 using Xunit;
 
@@ -51,6 +52,13 @@ namespace PackageServer.Tests
         public void GetMethodNameNamesCallingTypeAndMethod()
         {
             Assert.Equal("LoggerTests.GetMethodNameNamesCallingTypeAndMethod", Logger.GetMethodName(this));
+        }
+
+        [Fact]
+        public async Task GetMethodNameNamesCallingAsyncMethod()
+        {
+            Assert.Equal("LoggerTests.GetMethodNameNamesCallingAsyncMethod", Logger.GetMethodName(this));
+            await Task.Yield();
         }
     }
 }

@@ -85,6 +85,10 @@ namespace PackageServer.Tests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Equal("<web/>", await mClient.GetStringAsync(Url + mPackageId + "/1.0/web"));
 
+            var largeConfig = "<web>" + new string('x', 1000000) + "</web>";
+            await mClient.PostAsync(Url + mPackageId + "/1.0/web", new StringContent(largeConfig));
+            Assert.Equal(largeConfig, await mClient.GetStringAsync(Url + mPackageId + "/1.0/web"));
+
             response = await mClient.PostAsync(Url + mPackageId + "/9.9/web", new StringContent("<web/>"));
             Assert.Equal(422, (int)response.StatusCode);
         }
