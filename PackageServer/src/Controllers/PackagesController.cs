@@ -601,7 +601,7 @@ namespace PackageServer.Controllers
 
             int intLength = (int)length;
             byte[] buffer = new byte[intLength];
-            var read = await Request.Body.ReadAtLeastAsync(buffer, intLength);
+            await Request.Body.ReadAtLeastAsync(buffer, intLength);
             string configContent = Encoding.UTF8.GetString(buffer);
 
             bool success = Packages.SetPackageConfig(packageId, packageVersion, configId, configContent);
