@@ -46,11 +46,11 @@ namespace PackageServer.Tests
             Assert.StartsWith("\"", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["fileHash"]);
 
             response = await Upload(mPackageId, "1.0", "app.raltarix");
-            Assert.Equal(422, (int)response.StatusCode);
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
             Assert.Contains("already exists", await response.Content.ReadAsStringAsync());
 
-            Assert.Equal(422, (int)(await Upload(mPackageId, "2.0", "app.config")).StatusCode);
-            Assert.Equal(422, (int)(await Upload("a%2Fb", "1.0", "app.raltarix")).StatusCode);
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Upload(mPackageId, "2.0", "app.config")).StatusCode);
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, (await Upload("a%2Fb", "1.0", "app.raltarix")).StatusCode);
         }
 
         [Fact]
@@ -90,7 +90,7 @@ namespace PackageServer.Tests
             Assert.Equal(largeConfig, await mClient.GetStringAsync(Url + mPackageId + "/1.0/web"));
 
             response = await mClient.PostAsync(Url + mPackageId + "/9.9/web", new StringContent("<web/>"));
-            Assert.Equal(422, (int)response.StatusCode);
+            Assert.Equal(HttpStatusCode.UnprocessableEntity, response.StatusCode);
         }
 
         [Fact]
